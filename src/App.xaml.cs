@@ -1,0 +1,5 @@
+using System.Windows;
+
+namespace FiniteDrive;
+
+public partial class App : Application { }
