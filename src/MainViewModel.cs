@@ -336,7 +336,7 @@ public sealed class MainViewModel : ObservableObject
         IsBusy = true; Error = ""; Status = "Searching…";
         try
         {
-            var j = await _api.PostJsonAsync("/api/search", new { Q = q });
+            var j = await _api.PostJsonAsync("/api/search", new { q });
             Entries.Clear();
             // This is set only after a successful response. A failed search keeps the previous
             // list and mode.

@@ -1,0 +1,3 @@
+namespace FiniteSuite.Core;
+
+public sealed record UpdateInfo(bool Available, string Version);
